@@ -190,7 +190,7 @@ public sealed class AccountClient
         var state = B64(RandomNumberGenerator.GetBytes(16));
         // Port 0 lets the system pick a free port on the loopback address only, so nothing outside
         // this machine can reach the callback.
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start(4);
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         // Challenge und Einmalziel nie loggen.
@@ -212,7 +212,7 @@ public sealed class AccountClient
             // answered and closed, and only the per-run timeout ends the wait.
             while (code == null)
             {
-                using var tcp = await listener.AcceptTcpClientAsync(timeout.Token);
+                using var tcp = await listener.AcceptTcpClientAsync().WaitAsync(timeout.Token);
                 tcp.ReceiveTimeout = tcp.SendTimeout = 5000;
                 using var s = tcp.GetStream();
                 var buf = new byte[4096];
@@ -229,11 +229,9 @@ public sealed class AccountClient
                 bool accepted = false;
                 if (line.Length >= 2 && line[0] == "GET" && line[1].StartsWith("/zalrato?"))
                 {
-                    // Skips the "/zalrato" prefix (9 chars) minus 3, so the slice starts at
-                    // "en?..." — the first key becomes "en?state"-like only if ordering differs;
-                    // the dictionary lookup relies on exact key names, so the slice offset and the
-                    // path prefix must change together.
-                    var q = line[1][6..].Split('&').Select(p => p.Split('=', 2))
+                    // The query starts right after the "/zalrato?" prefix; the dictionary lookup
+                    // relies on exact key names.
+                    var q = line[1]["/zalrato?".Length..].Split('&').Select(p => p.Split('=', 2))
                         .Where(p => p.Length == 2).ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
                     // The state value ties the callback to this sign-in run; a request with a
                     // foreign or missing state gets a 404 page and the loop keeps listening for

@@ -7,6 +7,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace Zalrato.Launcher;
 
@@ -57,15 +60,14 @@ public sealed partial class Installer
 
     // -------------------------------------------------------- Release-Schlüssel
 
-    private static readonly Lazy<ECDsa?> ReleaseKey = new(() =>
+    // ECDSA P-256 über BouncyCastle: Mono kennt kein ECDsa, net48 kein ImportFromPem.
+    private static readonly Lazy<AsymmetricKeyParameter?> ReleaseKey = new(() =>
     {
         using var s = typeof(Installer).Assembly.GetManifestResourceStream("release-public.pem");
         // If the key resource is missing, the value is null, and FetchSigned then refuses every
         // download unless AllowUnsigned is set.
         if (s == null) return null;
-        var ec = ECDsa.Create();
-        ec.ImportFromPem(new StreamReader(s).ReadToEnd().AsSpan());
-        return ec;
+        return (AsymmetricKeyParameter)new PemReader(new StreamReader(s)).ReadObject();
     });
 
     /// <summary>Entwicklerweg: Signaturprüfung aus.</summary>
@@ -82,17 +84,21 @@ public sealed partial class Installer
         string sigText;
         // Only a 404 on the .sig file becomes a SignatureException. Other network errors propagate
         // unchanged, so FetchIndexAsync can still fall back to its cache.
-        try { sigText = await _http.GetStringAsync(url + ".sig", ct); }
-        catch (HttpRequestException h) when (h.StatusCode == System.Net.HttpStatusCode.NotFound)
+        using (var resp = await _http.GetAsync(url + ".sig", ct))
         {
-            throw new SignatureException("Signatur fehlt: " + Path.GetFileName(new Uri(url).AbsolutePath));
+            if (resp.StatusCode == HttpStatusCode.NotFound)
+                throw new SignatureException("Signatur fehlt: " + Path.GetFileName(new Uri(url).AbsolutePath));
+            sigText = await resp.EnsureSuccessStatusCode().Content.ReadAsStringAsync(ct);
         }
         byte[] sig;
         try { sig = Convert.FromBase64String(sigText.Trim()); }
         catch (FormatException) { throw new SignatureException("Signatur unlesbar"); }
-        // The signature covers the exact downloaded bytes, which are ECDSA over SHA-256, so the
-        // check runs before any decoding.
-        if (!key.VerifyData(data, sig, HashAlgorithmName.SHA256))
+        // The signature covers the exact downloaded bytes, which are ECDSA over SHA-256 with r||s
+        // as .NET's SignData writes it (PLAIN-ECDSA), so the check runs before any decoding.
+        var verifier = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        verifier.Init(false, key);
+        verifier.BlockUpdate(data, 0, data.Length);
+        if (!verifier.VerifySignature(sig))
             throw new SignatureException("Signatur ungültig: " + Path.GetFileName(new Uri(url).AbsolutePath)
                 + " – die Datei stammt nicht vom Solvono-Release");
         return data;
@@ -722,7 +728,7 @@ public sealed partial class Installer
     /// <returns>Den Ordner, in dem eine fertige Installation liegt.</returns>
     public static string? Detect(string folder)
     {
-        foreach (var d in new[] { folder, Path.Combine(folder, "SolvonoRP") })
+        foreach (var d in new[] { folder, Path.Combine(folder, "ShiftlineRP") })
             if (File.Exists(Path.Combine(d, "installed.json"))) return Path.GetFullPath(d);
         return null;
     }
@@ -897,8 +903,8 @@ public sealed partial class Installer
             if (have > 0 && resp.StatusCode != HttpStatusCode.PartialContent)
             { have = 0; File.Delete(part); }
             resp.EnsureSuccessStatusCode();
-            await using var src = await resp.Content.ReadAsStreamAsync(ct);
-            await using var dst = new FileStream(part,
+            using var src = await resp.Content.ReadAsStreamAsync(ct);
+            using var dst = new FileStream(part,
                 have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write,
                 FileShare.None, 65536);
             var buffer = new byte[65536];
@@ -924,12 +930,16 @@ public sealed partial class Installer
         return file;
     }
 
+    /// <summary>Die eigene EXE; unter Mono nennt Environment.ProcessPath das mono-Programm.</summary>
+    private static string OwnExe => typeof(Installer).Assembly.Location is { Length: > 0 } l ? l
+        : Environment.ProcessPath ?? throw new InvalidOperationException("Programmpfad unbekannt");
+
     /// <summary>
     /// Startet die neue Fassung; sie ersetzt die alte EXE, sobald diese beendet ist.
     /// </summary>
     public static void StartLauncherUpdate(string newFile, bool restart, string? exe = null)
     {
-        exe ??= Environment.ProcessPath ?? throw new InvalidOperationException("Programmpfad unbekannt");
+        exe ??= OwnExe;
         var psi = new ProcessStartInfo(newFile)
         {
             UseShellExecute = false,
@@ -956,7 +966,7 @@ public sealed partial class Installer
         }
         catch (ArgumentException) { }   // schon beendet
 
-        string own = Environment.ProcessPath ?? throw new InvalidOperationException("Programmpfad unbekannt");
+        string own = OwnExe;
         Exception? last = null;
         // Der andere Prozess gibt die Sperre meist erst nach dem Aufräumen frei.
         // Kopieren statt Verschieben: bei verschiedenen Laufwerken geht Move nicht,
@@ -980,7 +990,7 @@ public sealed partial class Installer
     {
         try
         {
-            var exe = Environment.ProcessPath;
+            var exe = OwnExe;
             // The .old copy and downloaded update exes are removed on a best-effort basis. Errors
             // are ignored so start-up goes on.
             if (exe != null && File.Exists(exe + ".old")) File.Delete(exe + ".old");

@@ -214,7 +214,7 @@ public sealed class MainForm : Form
             ("Entwickler", DeveloperName, DeveloperUrl)})
         {
             // The Discord invite is read when clicked rather than when the row is built.
-            side.Controls.Add(LinkRow(name, sub, () => url == _account.DiscordInvite ? _account.DiscordInvite : url, 22, y));
+            side.Controls.Add(LinkRow(name, sub, () => name == "Discord" ? _account.DiscordInvite : url, 22, y));
             y += 46;
         }
 
@@ -416,7 +416,7 @@ public sealed class MainForm : Form
             var file = await _inst.DownloadLauncherAsync(nl, p);
             // Close() follows right after handing over the downloaded file, so the running
             // launcher never keeps going next to its replacement.
-            Installer.StartLauncherUpdate(file);
+            Installer.StartLauncherUpdate(file, restart: true);
             Close();
             return true;
         }
@@ -729,7 +729,7 @@ public sealed class MainForm : Form
 
     private void ChoosePath()
     {
-        using var d = new FolderBrowserDialog { Description = "Speicherort für Shiftline RP", UseDescriptionForTitle = true, SelectedPath = _inst.Dir };
+        using var d = new FolderBrowserDialog { Description = "Speicherort für Shiftline RP", SelectedPath = _inst.Dir };
         if (d.ShowDialog(this) != DialogResult.OK) return;
         var found = Installer.Detect(d.SelectedPath);
         if (found != null)            // gewählter Ordner ist selbst der Installationsordner
@@ -751,7 +751,7 @@ public sealed class MainForm : Form
 
     private async Task MoveAsync()
     {
-        using var d = new FolderBrowserDialog { Description = "Neuer Speicherort", UseDescriptionForTitle = true };
+        using var d = new FolderBrowserDialog { Description = "Neuer Speicherort" };
         if (d.ShowDialog(this) != DialogResult.OK) return;
         var target = Path.Combine(d.SelectedPath, "ShiftlineRP");
         SetStatus("Verschiebe Installation …");

@@ -23,8 +23,8 @@ static partial class Program
         {
             // -1 attaches to the parent process's console so CLI output reaches the calling shell;
             // a failed attach is ignored.
-            AttachConsole(-1);
-            return Cli(args[1..]).GetAwaiter().GetResult();
+            try { AttachConsole(-1); } catch { /* ohne kernel32 (Mono) schreibt die Konsole ohnehin in die Shell */ }
+            return Cli(args.Skip(1).ToArray()).GetAwaiter().GetResult();
         }
 
         // Runs only for the normal and screenshot starts, after the update and CLI branches have

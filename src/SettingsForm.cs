@@ -53,7 +53,7 @@ public sealed class SettingsForm : Form
         var tmReset = new Button(); MainForm.Style(tmReset, "Standard", false); tmReset.Bounds = new Rectangle(416, 180, 92, 30);
         // The chosen folder is never used directly; a "SolvonoRP-Downloads" subfolder is added,
         // e.g. "D:\Tmp" becomes "D:\Tmp\SolvonoRP-Downloads".
-        tmBtn.Click += (_, _) => { using var d = new FolderBrowserDialog { Description = "Ablage für Downloads (Pakete und angefangene Dateien)", UseDescriptionForTitle = true, SelectedPath = _tempDir ?? inst.Dir }; if (d.ShowDialog(this) == DialogResult.OK) { _tempDir = Path.Combine(d.SelectedPath, "SolvonoRP-Downloads"); ShowTemp(inst); } };
+        tmBtn.Click += (_, _) => { using var d = new FolderBrowserDialog { Description = "Ablage für Downloads (Pakete und angefangene Dateien)", SelectedPath = _tempDir ?? inst.Dir }; if (d.ShowDialog(this) == DialogResult.OK) { _tempDir = Path.Combine(d.SelectedPath, "SolvonoRP-Downloads"); ShowTemp(inst); } };
         // Null means the default location inside the install folder.
         tmReset.Click += (_, _) => { _tempDir = null; ShowTemp(inst); };
         card.Controls.AddRange(new Control[] { _temp, _tempDrive, tmBtn, tmReset });
