@@ -76,8 +76,8 @@ public sealed class AccountTests : TestBase
         Assert.Equal("mara", account.DiscordName);
         Assert.Equal("https://discord.gg/shiftline-stub", account.DiscordInvite);
 
-        var notices = await account.NoticesAsync();
-        Assert.Equal(["Regelwerk", "Neue Fahrzeuge", "Wartung am Freitag"], notices!.Select(n => n.Title));
+        var notices = (await account.NoticesAsync())!;
+        Assert.Equal(["Regelwerk", "Neue Fahrzeuge", "Wartung am Freitag"], notices.Select(n => n.Title));
         Assert.Equal("Bitte lest das Regelwerk.\n• Kein Metagaming", notices[0].Text);
 
         var sameDevice = NewClient();
