@@ -52,7 +52,7 @@ public sealed class AccountService
                 ("POST", "/api/konto/ticket") => Ticket(Bearer(req)),
                 ("GET", "/api/konto/me") => Me(Bearer(req)),
                 ("GET", "/api/konto/posts") => (200, _data.Posts),
-                ("GET", "/konto/launcher.html") => Page(ctx, req.QueryString, null),
+                ("GET", "/konto/launcher.html") => Page(req.QueryString, null),
                 ("POST", "/konto/launcher.html") => BrowserLogin(ctx, HttpUtility.ParseQueryString(text)),
                 _ => (404, new { error = "not_found" }),
             };
@@ -144,7 +144,7 @@ public sealed class AccountService
         : (200, new { name = a.Name, role = a.Role, discord = a.Discord, discordInvite = _data.DiscordInvite });
 
     /// <summary>The browser page: e-mail and password, then on to the launcher's loopback callback.</summary>
-    static (int, object?) Page(HttpListenerContext ctx, System.Collections.Specialized.NameValueCollection q, string? error)
+    static (int, object?) Page(System.Collections.Specialized.NameValueCollection q, string? error)
     {
         string Hidden(string k) => $"<input type=\"hidden\" name=\"{k}\" value=\"{WebUtility.HtmlEncode(q[k])}\">";
         return (error == null ? 200 : 400, "<!doctype html><html lang=\"de\"><head><meta charset=\"utf-8\"><title>Launcher anmelden</title></head><body>"
@@ -156,9 +156,9 @@ public sealed class AccountService
 
     (int, object?) BrowserLogin(HttpListenerContext ctx, System.Collections.Specialized.NameValueCollection form)
     {
-        if (!int.TryParse(form["port"], out int port)) return Page(ctx, form, "Ungültige Anfrage.");
-        if (Find(form["email"], form["password"]) is not { } a) return Page(ctx, form, "E-Mail oder Passwort stimmen nicht.");
-        if (a.MustChangePassword) return Page(ctx, form, "Bitte zuerst ein eigenes Passwort festlegen.");
+        if (!int.TryParse(form["port"], out int port)) return Page(form, "Ungültige Anfrage.");
+        if (Find(form["email"], form["password"]) is not { } a) return Page(form, "E-Mail oder Passwort stimmen nicht.");
+        if (a.MustChangePassword) return Page(form, "Bitte zuerst ein eigenes Passwort festlegen.");
         string code = NewSecret();
         _codes[code] = new Code(a, form["challenge"] ?? "", DateTime.UtcNow.AddMinutes(2));
         ctx.Response.RedirectLocation = $"http://127.0.0.1:{port}/zalrato?state={Uri.EscapeDataString(form["state"] ?? "")}&code={code}";
