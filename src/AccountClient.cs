@@ -174,6 +174,12 @@ public sealed class AccountClient
     private static string B64(byte[] b) =>
         Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
+    /// <summary>Oeffnet eine Adresse im Browser; unter Mono ueber xdg-open (mono/mono#19836).</summary>
+    internal static void Browse(string url) =>
+        Process.Start(Type.GetType("Mono.Runtime") != null
+            ? new ProcessStartInfo("xdg-open", $"\"{url}\"") { UseShellExecute = false }
+            : new ProcessStartInfo(url) { UseShellExecute = true });
+
     // --- Anmelden im Browser (AUFGABEN-6 §5/§7)
     // Der Launcher oeffnet die Launcher-Anmeldeseite mit einem PKCE-Fingerabdruck
     // und einem kleinen Einmalziel (127.0.0.1:Port). Nach der Eingabe kommt die
@@ -199,7 +205,7 @@ public sealed class AccountClient
         if (UrlFile != null)
             await File.WriteAllTextAsync(UrlFile, open, ct);
         else
-            Process.Start(new ProcessStartInfo(open) { UseShellExecute = true });
+            Browse(open);
 
         // Linked source so either the caller's token or the timeout ends the wait; the catch below
         // tells them apart by checking the caller's token.

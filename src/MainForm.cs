@@ -147,15 +147,16 @@ public sealed class MainForm : Form
     // Neutrale Demo-Fassung: Einstellungen öffnen, ohne etwas zu speichern oder zu verändern.
     internal Form SettingsWindow() => new SettingsForm(_cfg, _inst, _manifest);
 
-    private void OpenSettings()
+    private async Task OpenSettingsAsync()
     {
         using var s = new SettingsForm(_cfg, _inst, _manifest);
         if (s.ShowDialog(this) != DialogResult.OK) return;
         // A new installer is built on the current directory so that a changed base URL, temp
-        // folder or bandwidth limit applies to the next download.
+        // folder or bandwidth limit applies to the next download; it fetches index and manifest
+        // again, so packs resolve against the manifest's folder.
         _inst = MakeInstaller(_inst.Dir);                            // neue BaseUrl/Limits sofort wirksam
+        await RefreshAsync();
         SetStatus("● Einstellungen gespeichert", true);
-        UpdateState();
     }
 
     // ───────────────────────────────── Darstellung ─────────────────────────────────
@@ -199,11 +200,11 @@ public sealed class MainForm : Form
         _path.Size = new Size(216, 32);
         _path.AutoEllipsis = true;
         Style(_changePath, "Ändern …", false); _changePath.Bounds = new Rectangle(22, 286, 104, 30);
-        _changePath.Click += (_, _) => ChoosePath();
+        _changePath.Click += async (_, _) => await ChoosePathAsync();
         Style(_move, "Verschieben …", false); _move.Bounds = new Rectangle(134, 286, 104, 30);
         _move.Click += async (_, _) => await MoveAsync();
         Style(_settings, "Einstellungen …", false); _settings.Bounds = new Rectangle(22, 324, 216, 30);
-        _settings.Click += (_, _) => OpenSettings();
+        _settings.Click += async (_, _) => await OpenSettingsAsync();
         side.Controls.AddRange([_changePath, _move, _settings]);
         side.Controls.Add(Eyebrow("LINKS", 22, 384));
         var y = 408;
@@ -526,7 +527,7 @@ public sealed class MainForm : Form
 
     private void Open(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { AccountClient.Browse(url); }
         catch (Exception ex) { SetStatus("○ Browser lässt sich nicht öffnen: " + ex.Message, false); }
     }
 
@@ -629,11 +630,13 @@ public sealed class MainForm : Form
         if (_manifest == null) return;
         // A non-null _cts marks a running install; UpdateState skips its space check while it is
         // set, and Pause cancels through it.
-        _cts = new CancellationTokenSource();
+        var cts = _cts = new CancellationTokenSource();
         _main.Enabled = _repair.Enabled = _changePath.Enabled = _move.Enabled = _settings.Enabled = false;
         _pause.Enabled = true;
         var p = new Progress<InstallProgress>(p =>
         {
+            // Reports still queued when the run has ended are dropped, so the result line stays.
+            if (_cts != cts) return;
             // Unlike the launcher download, a zero total shows the bar as full, since there is
             // nothing left to fetch.
             _bar.Value = p.Total == 0 ? 1000 : (int)Math.Clamp(p.Done * 1000 / p.Total, 0, 1000);
@@ -659,10 +662,11 @@ public sealed class MainForm : Form
         }
         catch (Exception ex) { _progressText.Text = "Fehler: " + ex.Message; }
         // Main, repair and move are not re-enabled here; UpdateState decides them from the new
-        // state.
-        _cts = null; _pause.Enabled = false;
+        // state. It runs while _cts is still set, so its space check leaves the result line.
+        _pause.Enabled = false;
         _changePath.Enabled = _settings.Enabled = true;
         UpdateState();
+        _cts = null;
     }
 
     private async Task PlayAsync()
@@ -727,14 +731,14 @@ public sealed class MainForm : Form
         catch (Exception ex) { SetStatus("○ Start fehlgeschlagen: " + ex.Message, false); }
     }
 
-    private void ChoosePath()
+    private async Task ChoosePathAsync()
     {
         using var d = new FolderBrowserDialog { Description = "Speicherort für Shiftline RP", SelectedPath = _inst.Dir };
         if (d.ShowDialog(this) != DialogResult.OK) return;
         var found = Installer.Detect(d.SelectedPath);
         if (found != null)            // gewählter Ordner ist selbst der Installationsordner
         {
-            _inst = MakeInstaller(found); _cfg.InstallDir = found; _cfg.Save(); UpdateState();
+            _inst = MakeInstaller(found); _cfg.InstallDir = found; _cfg.Save(); await RefreshAsync();
             SetStatus("● Installation " + _inst.LoadState().Version + " gefunden und übernommen – „Reparieren“ prüft alle Dateien");
             return;
         }
@@ -746,7 +750,7 @@ public sealed class MainForm : Form
             SetStatus("Installation vorhanden – zum Umziehen „Verschieben …“ nutzen", false);
             return;   // Pfad bleibt bewusst unverändert
         }
-        _inst = MakeInstaller(target); _cfg.InstallDir = target; _cfg.Save(); UpdateState();
+        _inst = MakeInstaller(target); _cfg.InstallDir = target; _cfg.Save(); await RefreshAsync();
     }
 
     private async Task MoveAsync()
