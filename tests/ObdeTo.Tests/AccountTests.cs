@@ -43,8 +43,7 @@ public sealed class AccountTests : TestBase
         var account = NewClient();
         account.UrlFile = Path.Combine(NewDir(), "url.txt");
         var run = account.SignInBrowserAsync(timeoutSeconds: 30);
-        while (!File.Exists(account.UrlFile) || new FileInfo(account.UrlFile).Length == 0) await Task.Delay(50);
-        var url = new Uri(File.ReadAllText(account.UrlFile));
+        var url = new Uri(await WrittenUrl(account.UrlFile));
         var query = url.Query.TrimStart('?').Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
 
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });

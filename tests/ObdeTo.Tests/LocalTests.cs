@@ -96,8 +96,7 @@ public sealed class LocalTests : TestBase
         var urlFile = Path.Combine(NewDir(), "url.txt");
         var account = new AccountClient("http://127.0.0.1:1", Path.Combine(NewDir(), "konto.dat")) { UrlFile = urlFile };
         var run = account.SignInBrowserAsync(timeoutSeconds: 30);
-        while (!File.Exists(urlFile) || new FileInfo(urlFile).Length == 0) await Task.Delay(50);
-        var q = File.ReadAllText(urlFile).Split('?')[1].Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
+        var q = (await WrittenUrl(urlFile)).Split('?')[1].Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
         using var http = new HttpClient();
         var callback = $"http://127.0.0.1:{q["port"]}/zalrato?";
 

@@ -70,6 +70,16 @@ public abstract class TestBase : IDisposable
         return s;
     }
 
+    /// <summary>The address SignInBrowserAsync writes to its UrlFile, once the file is written and closed.</summary>
+    protected static async Task<string> WrittenUrl(string file)
+    {
+        while (true)
+        {
+            try { if (File.Exists(file) && File.ReadAllText(file) is { Length: > 0 } url) return url; } catch (IOException) { }
+            await Task.Delay(50);
+        }
+    }
+
     /// <summary>ObdeTo.exe as its own process; gives exit code and all output.</summary>
     protected static (int Code, string Output) Run(params string[] args)
     {
