@@ -37,10 +37,10 @@ public sealed partial class Installer
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         if (have > 0) req.Headers.Range = new RangeHeaderValue(have, null);
         using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
+        resp.EnsureSuccessStatusCode();
         // Without a 206 the server sends the whole file, so the part is rewritten from the start.
         if (have > 0 && resp.StatusCode != HttpStatusCode.PartialContent)
         { onBytes(-have); have = 0; }
-        resp.EnsureSuccessStatusCode();
         using var src = await resp.Content.ReadAsStreamAsync(ct);
         using var dst = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create,
             FileAccess.Write, FileShare.None, 65536);

@@ -151,7 +151,8 @@ public sealed partial class Installer
             _index = idx;
             return (idx, false);
         }
-        catch (Exception ex) when (!(ex is SignatureException) && File.Exists(CachePath("releases.json")))
+        catch (Exception ex) when (!(ex is SignatureException) && !ct.IsCancellationRequested
+                                   && File.Exists(CachePath("releases.json")))
         {
             _index = JsonSerializer.Deserialize<ReleaseIndex>(
                 File.ReadAllText(CachePath("releases.json")), Json);
@@ -898,11 +899,12 @@ public sealed partial class Installer
             if (have > 0) req.Headers.Range = new RangeHeaderValue(have, null);
             using var resp = await _http.SendAsync(req,
                 HttpCompletionOption.ResponseHeadersRead, ct);
+            // An error status keeps the part for the next try.
+            resp.EnsureSuccessStatusCode();
             // If a range request gets a reply other than 206, the server is sending the whole
             // file. The part is then rewritten from the start instead of appended.
             if (have > 0 && resp.StatusCode != HttpStatusCode.PartialContent)
             { have = 0; File.Delete(part); }
-            resp.EnsureSuccessStatusCode();
             using var src = await resp.Content.ReadAsStreamAsync(ct);
             using var dst = new FileStream(part,
                 have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write,

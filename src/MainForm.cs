@@ -117,9 +117,10 @@ public sealed class MainForm : Form
             // awaited only once the update check and account refresh are done.
             var notices = _account.NoticesAsync();       // parallel, blockiert nicht
             // Runs before the account refresh because a newer launcher makes RefreshAsync return
-            // after Close(); refreshing the account first would be wasted work on a form that is
-            // shutting down.
+            // after Close(); the handler then stops, as any further work would be wasted on a form
+            // that is shutting down.
             await RefreshAsync();                        // Update zuerst (Selbstupdate → Restart)
+            if (IsDisposed) return;
             await _account.RefreshAsync();               // Konto nach dem Update-Check
             UpdateAccount();
             UpdateDiscord();
