@@ -189,15 +189,15 @@ public sealed partial class Installer
             ?? throw new InvalidDataException("Manifest leer");
         // Werte aus dem Netz: nichts mit .. oder führendem / darf ins Dateiziel.
         foreach (var f in m.Files)
-            if (f.P.Contains("..") || Path.IsPathRooted(f.P))
-                throw new InvalidDataException("Unzulässiger Pfad im Manifest: " + f.P);
+            if (f.Path.Contains("..") || Path.IsPathRooted(f.Path))
+                throw new InvalidDataException("Unzulässiger Pfad im Manifest: " + f.Path);
 
         // Jede Datei, die auf ein Paket zeigt, muss das Manifest auch führen.
         var names = (m.Packs ?? []).Select(p => p.Name).ToHashSet();
         foreach (var f in m.Files)
-            if (f.K != null && !names.Contains(f.K))
+            if (f.Pack != null && !names.Contains(f.Pack))
                 throw new InvalidDataException(
-                    $"Manifest nennt unbekanntes Paket {f.K} für {f.P}");
+                    $"Manifest nennt unbekanntes Paket {f.Pack} für {f.Path}");
 
         // The manifest's folder becomes the base for relative pack URLs. For example,
         // ".../1.4/manifest.json" gives ".../1.4/".
@@ -221,26 +221,26 @@ public sealed partial class Installer
         var need = new List<FileEntry>();
         // Progress is counted in manifest bytes, including files that are skipped, so the bar
         // reaches the total.
-        long totalBytes = m.Files.Sum(f => f.S), doneBytes = 0;
+        long totalBytes = m.Files.Sum(f => f.Size), doneBytes = 0;
         var clock = Stopwatch.StartNew();
 
         foreach (var f in m.Files)
         {
-            string abs = Target(f.P);
+            string abs = Target(f.Path);
             var fi = new FileInfo(abs);
             // A file counts as present only if it exists and its length matches. Quick mode then
             // trusts the hash recorded in installed.json, and full mode hashes the file again. A
             // missing state entry makes GetValueOrDefault return null, so the file is planned
             // again.
-            bool ok = fi.Exists && fi.Length == f.S && (fullVerify
-                ? Sha256(abs) == f.H
+            bool ok = fi.Exists && fi.Length == f.Size && (fullVerify
+                ? Sha256(abs) == f.Hash
                 // Der Zustand wird erst geschrieben, wenn jede Datei ersetzt ist – das
                 // schützt auch gegen gleich große Dateien mit anderem Inhalt.
-                : st.Files.GetValueOrDefault(f.P) == f.H);
+                : st.Files.GetValueOrDefault(f.Path) == f.Hash);
             if (!ok) need.Add(f);
-            doneBytes += f.S;
+            doneBytes += f.Size;
             if (fullVerify)
-                progress?.Report(new InstallProgress(doneBytes, totalBytes, f.P,
+                progress?.Report(new InstallProgress(doneBytes, totalBytes, f.Path,
                     doneBytes / Math.Max(0.001, clock.Elapsed.TotalSeconds), "Prüfen"));
         }
         return need;
@@ -300,9 +300,9 @@ public sealed partial class Installer
     {
         // A staged file counts only if its recorded hash matches the current manifest and its size
         // is right on disk.
-        if (!s.Files.TryGetValue(f.P, out var h) || h != f.H) return false;
-        var fi = new FileInfo(Staged(f.P));
-        return fi != null && fi.Exists && fi.Length == f.S;
+        if (!s.Files.TryGetValue(f.Path, out var h) || h != f.Hash) return false;
+        var fi = new FileInfo(Staged(f.Path));
+        return fi != null && fi.Exists && fi.Length == f.Size;
     }
 
     // ------------------------------------------------------- Läuft gerade?
@@ -370,27 +370,27 @@ public sealed partial class Installer
         need = need.Where(f => !IsStaged(staged, f)).ToList();
         long stage = 0, work = 0;
 
-        var packed = need.Where(f => f.K != null).ToList();
-        foreach (var p in (m.Packs ?? []).Where(p => packed.Any(f => f.K == p.Name)))
+        var packed = need.Where(f => f.Pack != null).ToList();
+        foreach (var p in (m.Packs ?? []).Where(p => packed.Any(f => f.Pack == p.Name)))
         {
             // fertige ZIPs und angefangene Teile zählen nur einmal.
             var n = PackZip(p.Name);
             // A finished zip needs no further download. A partial one counts only for its missing
             // rest. For example, a 500 MB pack with 200 MB already in .part adds 300 MB.
-            long have = File.Exists(n) ? p.S
-                : File.Exists(n + ".part") ? Math.Min(p.S, new FileInfo(n + ".part").Length) : 0;
-            work += p.S - have;
+            long have = File.Exists(n) ? p.Size
+                : File.Exists(n + ".part") ? Math.Min(p.Size, new FileInfo(n + ".part").Length) : 0;
+            work += p.Size - have;
         }
-        stage += packed.Sum(f => f.S);
+        stage += packed.Sum(f => f.Size);
 
         bool same = SameDrive(TempRoot, Dir);
-        foreach (var f in need.Where(f => f.K == null))
+        foreach (var f in need.Where(f => f.Pack == null))
         {
-            work += f.S - (File.Exists(Part(f.P))
-                ? Math.Min(f.S, new FileInfo(Part(f.P)).Length) : 0);
+            work += f.Size - (File.Exists(Part(f.Path))
+                ? Math.Min(f.Size, new FileInfo(Part(f.Path)).Length) : 0);
             // Single files are downloaded into TempRoot. On the same drive, staging moves them
             // without a copy, so they only need extra space when TempRoot is on another drive.
-            if (!same) stage += f.S;   // auf demselben Laufwerk wird nur verschoben
+            if (!same) stage += f.Size;   // auf demselben Laufwerk wird nur verschoben
         }
         return (stage, work);
     }
@@ -455,11 +455,11 @@ public sealed partial class Installer
         // 2) alles in den Stage-Ordner, Download/Auspacken/Prüfen
         var staged = LoadStaged(m.Version, true);
         var needs = need.Where(f => !IsStaged(staged, f)).ToList();
-        var packed = needs.Where(f => f.K != null).ToList();
-        var single = needs.Where(f => f.K == null).ToList();
-        var usedPacks = (m.Packs ?? []).Where(p => packed.Any(f => f.K == p.Name)).ToList();
+        var packed = needs.Where(f => f.Pack != null).ToList();
+        var single = needs.Where(f => f.Pack == null).ToList();
+        var usedPacks = (m.Packs ?? []).Where(p => packed.Any(f => f.Pack == p.Name)).ToList();
 
-        long total = single.Sum(f => f.S) + usedPacks.Sum(p => p.S);
+        long total = single.Sum(f => f.Size) + usedPacks.Sum(p => p.Size);
         long done = 0;
         _session = 0;
         _clock.Restart();
@@ -475,14 +475,14 @@ public sealed partial class Installer
             {
                 // A partial .part is resumed. Its length is capped at the expected size, so
                 // oversized leftovers do not push progress past the total.
-                long have = File.Exists(zipPart) ? Math.Min(new FileInfo(zipPart).Length, p.S) : 0;
+                long have = File.Exists(zipPart) ? Math.Min(new FileInfo(zipPart).Length, p.Size) : 0;
                 done += have;
-                await Download(Absolute(p.Url, _manifestBase ?? BaseUrl), zipPart, p.S,
+                await Download(Absolute(p.Url, _manifestBase ?? BaseUrl), zipPart, p.Size,
                     n => { done += n; progress?.Report(new InstallProgress(done, total, p.Name, Rate(), "Laden")); }, ct);
                 progress?.Report(new InstallProgress(done, total, p.Name, Rate(), "Prüfen"));
                 // A pack with a wrong hash is deleted instead of resumed. Otherwise the next
                 // attempt would see a full-length .part and never fetch it again.
-                if (Sha256(zipPart) != p.H)
+                if (Sha256(zipPart) != p.Hash)
                 {
                     File.Delete(zipPart);
                     throw new InvalidDataException("Prüfsumme falsch: Paket " + p.Name + " (verworfen, bitte fortsetzen)");
@@ -490,32 +490,32 @@ public sealed partial class Installer
                 File.Move(zipPart, zip, true);
             }
             else
-                done += p.S;
+                done += p.Size;
 
             using (var arc = ZipFile.OpenRead(zip))
             {
                 // Backslashes in archive entry names are normalised, so lookups work with the
                 // manifest's forward-slash paths.
                 var byName = arc.Entries.ToDictionary(e => e.FullName.Replace('\\', '/'), e => e);
-                foreach (var f in packed.Where(f => f.K == p.Name))
+                foreach (var f in packed.Where(f => f.Pack == p.Name))
                 {
                     ct.ThrowIfCancellationRequested();
-                    if (!byName.TryGetValue(f.P, out var e))
-                        throw new InvalidDataException($"Paket {p.Name} enthält {f.P} nicht");
-                    string stage = Staged(f.P), part = stage + ".part";
+                    if (!byName.TryGetValue(f.Path, out var e))
+                        throw new InvalidDataException($"Paket {p.Name} enthält {f.Path} nicht");
+                    string stage = Staged(f.Path), part = stage + ".part";
                     Directory.CreateDirectory(Path.GetDirectoryName(stage)!);
-                    progress?.Report(new InstallProgress(done, total, f.P, Rate(), "Auspacken"));
+                    progress?.Report(new InstallProgress(done, total, f.Path, Rate(), "Auspacken"));
                     e.ExtractToFile(part, overwrite: true);
                     // Every extracted file is checked for both size and hash, because a pack whose
                     // own hash is right still has to contain the exact file the manifest
                     // describes.
-                    if (new FileInfo(part).Length != f.S || Sha256(part) != f.H)
+                    if (new FileInfo(part).Length != f.Size || Sha256(part) != f.Hash)
                     {
                         File.Delete(part);
-                        throw new InvalidDataException("Prüfsumme falsch: " + f.P + " aus Paket " + p.Name);
+                        throw new InvalidDataException("Prüfsumme falsch: " + f.Path + " aus Paket " + p.Name);
                     }
                     File.Move(part, stage, true);
-                    staged.Files[f.P] = f.H;
+                    staged.Files[f.Path] = f.Hash;
                 }
             }
             // The staged list is saved once per pack, after all of its files are extracted. The
@@ -527,26 +527,26 @@ public sealed partial class Installer
         foreach (var f in single)
         {
             ct.ThrowIfCancellationRequested();
-            string part = Part(f.P);
+            string part = Part(f.Path);
             Directory.CreateDirectory(Path.GetDirectoryName(part)!);
-            long have = File.Exists(part) ? Math.Min(new FileInfo(part).Length, f.S) : 0;
+            long have = File.Exists(part) ? Math.Min(new FileInfo(part).Length, f.Size) : 0;
             // A zero-byte file has nothing to download. An empty part is created so the hash check
             // and the move below have a file to work on.
-            if (f.S == 0 && !File.Exists(part)) File.WriteAllBytes(part, []);
+            if (f.Size == 0 && !File.Exists(part)) File.WriteAllBytes(part, []);
             done += have;
             // The path is escaped per segment. Escaped slashes are turned back into "/" so the
             // subfolders stay in the URL.
-            await Download(BaseUrl + m.Version + "/" + Uri.EscapeDataString(f.P).Replace("%2F", "/"), part, f.S,
-                n => { done += n; progress?.Report(new InstallProgress(done, total, f.P, Rate(), "Laden")); }, ct);
+            await Download(BaseUrl + m.Version + "/" + Uri.EscapeDataString(f.Path).Replace("%2F", "/"), part, f.Size,
+                n => { done += n; progress?.Report(new InstallProgress(done, total, f.Path, Rate(), "Laden")); }, ct);
 
-            if (Sha256(part) != f.H)
+            if (Sha256(part) != f.Hash)
                 // Falsche Datei wegwerfen, damit sie nicht bei jedem weiteren Versuch
                 // vorgetäuscht vollständig ist – die richtige lässt sich fortsetzen.
-                { File.Delete(part); throw new InvalidDataException("Prüfsumme falsch: " + f.P + " (Datei verworfen, bitte fortsetzen)"); }
-            string st2 = Staged(f.P);
+                { File.Delete(part); throw new InvalidDataException("Prüfsumme falsch: " + f.Path + " (Datei verworfen, bitte fortsetzen)"); }
+            string st2 = Staged(f.Path);
             Directory.CreateDirectory(Path.GetDirectoryName(st2)!);
             File.Move(part, st2, true);
-            staged.Files[f.P] = f.H;
+            staged.Files[f.Path] = f.Hash;
             // The staged list is saved after every single file, so a cancel keeps all files that
             // are already verified.
             WriteJson(StagedPath, staged);
@@ -574,11 +574,11 @@ public sealed partial class Installer
 
         // Files that are in state but no longer in the manifest are moved to the backup. That way
         // a rollback can bring them back as well.
-        var keep = m.Files.Select(f => f.P).ToHashSet();
+        var keep = m.Files.Select(f => f.Path).ToHashSet();
         var itWas = new ActivationJournal
         {
             Version = m.Version,
-            Files = need.Select(f => f.P).ToList(),
+            Files = need.Select(f => f.Path).ToList(),
             Remove = st.Files.Keys.Where(k => !keep.Contains(k)).ToList(),
         };
         // The journal is written before any file is touched. If the process dies partway through
@@ -586,7 +586,7 @@ public sealed partial class Installer
         WriteJson(JournalPath, itWas);
 
         // Max(1, …) avoids a zero total in progress when every file to activate is empty.
-        long totalBytes = Math.Max(1, need.Sum(f => f.S)), doneBytes = 0;
+        long totalBytes = Math.Max(1, need.Sum(f => f.Size)), doneBytes = 0;
         int done = 0;
         try
         {
@@ -595,7 +595,7 @@ public sealed partial class Installer
                 if (done == FailActivationAfter) throw new IOException($"Aktivierung unterbrochen (Test nach {done} Dateien)");
                 if (done == CrashActivationAfter) Environment.Exit(9);
 
-                string abs = Target(f.P), bak = Backup(f.P);
+                string abs = Target(f.Path), bak = Backup(f.Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(abs)!);
                 if (File.Exists(abs))
                 {
@@ -606,10 +606,10 @@ public sealed partial class Installer
                 }
                 // Without overwrite, this move throws if the target still exists. It cannot exist
                 // here, because it was just moved to the backup.
-                File.Move(Staged(f.P), abs);
-                doneBytes += f.S;
+                File.Move(Staged(f.Path), abs);
+                doneBytes += f.Size;
                 done++;
-                progress?.Report(new InstallProgress(doneBytes, totalBytes, f.P, 0, "Aktivieren"));
+                progress?.Report(new InstallProgress(doneBytes, totalBytes, f.Path, 0, "Aktivieren"));
             }
             foreach (var p in itWas.Remove)
             {
@@ -624,7 +624,7 @@ public sealed partial class Installer
                 }
             }
             // alles sauber: Zustand schreiben, Protokoll weg
-            foreach (var f in need) st.Files[f.P] = f.H;
+            foreach (var f in need) st.Files[f.Path] = f.Hash;
             foreach (var p in itWas.Remove) st.Files.Remove(p);
             st.Version = m.Version;
             st.Build = m.Build;
@@ -716,7 +716,7 @@ public sealed partial class Installer
         var bad = Plan(m, fullVerify: true, progress);
         var st = LoadState();
         // falsche Dateien aus dem Merkbuch streichen, damit sie neu laden
-        foreach (var f in bad) st.Files.Remove(f.P);
+        foreach (var f in bad) st.Files.Remove(f.Path);
         SaveState(st);
         // The bad entries are dropped from state first, so the quick plan inside InstallAsync
         // picks them up again.
@@ -884,15 +884,15 @@ public sealed partial class Installer
         Directory.CreateDirectory(dir);
         string file = Path.Combine(dir, "ObdeTo-" + l.Version + ".exe");
         string part = file + ".part";
-        if (File.Exists(file) && new FileInfo(file).Length == l.S && Sha256(file) == l.H)
+        if (File.Exists(file) && new FileInfo(file).Length == l.Size && Sha256(file) == l.Hash)
             return file;
 
         long have = File.Exists(part) ? new FileInfo(part).Length : 0;
         // A .part longer than the expected size cannot be resumed, so it is deleted and the
         // download starts from zero.
-        if (have > l.S) { File.Delete(part); have = 0; }
+        if (have > l.Size) { File.Delete(part); have = 0; }
 
-        if (have < l.S)
+        if (have < l.Size)
         {
             using var req = new HttpRequestMessage(HttpMethod.Get,
                 Absolute(l.Url, BaseUrl));
@@ -917,13 +917,13 @@ public sealed partial class Installer
             {
                 await dst.WriteAsync(buffer.AsMemory(0, n), ct);
                 done += n;
-                progress?.Report(new InstallProgress(done, l.S, "Launcher " + l.Version,
+                progress?.Report(new InstallProgress(done, l.Size, "Launcher " + l.Version,
                     (done - have) / Math.Max(0.001, clock.Elapsed.TotalSeconds), "Laden"));
             }
         }
         // Size and hash are checked even when nothing was downloaded. A bad file is deleted so the
         // next try starts over.
-        if (new FileInfo(part).Length != l.S || Sha256(part) != l.H)
+        if (new FileInfo(part).Length != l.Size || Sha256(part) != l.Hash)
         {
             File.Delete(part);
             throw new InvalidDataException("Prüfsumme der neuen Launcher-Fassung falsch (verworfen)");

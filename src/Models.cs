@@ -5,17 +5,17 @@ namespace Zalrato.Launcher;
 
 /// <summary>One file of a staging manifest.</summary>
 public sealed record FileEntry(
-    [property: JsonPropertyName("p")] string P,
-    [property: JsonPropertyName("s")] long S,
-    [property: JsonPropertyName("h")] string H,
-    [property: JsonPropertyName("k")] string? K = null);
+    [property: JsonPropertyName("p")] string Path,
+    [property: JsonPropertyName("s")] long Size,
+    [property: JsonPropertyName("h")] string Hash,
+    [property: JsonPropertyName("k")] string? Pack = null);
 
 /// <summary>A pack of many small files.</summary>
 public sealed record PackEntry(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("url")] string Url,
-    [property: JsonPropertyName("s")] long S,
-    [property: JsonPropertyName("h")] string H);
+    [property: JsonPropertyName("s")] long Size,
+    [property: JsonPropertyName("h")] string Hash);
 
 /// <summary>Launch target relative to the staging root plus the fixed product arguments.</summary>
 public sealed record LaunchInfo(
@@ -47,7 +47,9 @@ public sealed record ChangeItem(string Type, string Text);
 public sealed record ChangelogEntry(string Version, string Date, List<ChangeItem> Items);
 
 /// <summary>Where a newer launcher lies: version, address, size and SHA-256.</summary>
-public sealed record LauncherInfo(string Version, string Url, long S, string H);
+public sealed record LauncherInfo(string Version, string Url,
+    [property: JsonPropertyName("s")] long Size,
+    [property: JsonPropertyName("h")] string Hash);
 
 /// <summary>Other addresses of the release service; Manifest is a template with {version}.</summary>
 public sealed record ReleaseSources(string? Manifest);

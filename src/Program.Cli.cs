@@ -54,7 +54,7 @@ static partial class Program
                     Console.WriteLine("Installiert: " + (st.Version.Length > 0 ? $"{st.Version} ({st.Build})" : "nicht installiert")
                         + (st.Pending != null ? $" · begonnen: {st.Pending}" : "") + " · " + inst.Dir);
                     var need = inst.Plan(m);
-                    Console.WriteLine($"Noch zu laden: {need.Count} Datei(en), {need.Sum(f => f.S)} Byte");
+                    Console.WriteLine($"Noch zu laden: {need.Count} Datei(en), {need.Sum(f => f.Size)} Byte");
                     long space = inst.SpaceNeeded(m, need), free = inst.FreeBytes();
                     Console.WriteLine($"Platz: benötigt {space} Byte, frei {free} Byte" + (space > free ? " – zu wenig Platz" : ""));
                     return 0;

@@ -60,7 +60,7 @@ public sealed class ReleaseBuilder(string gameDir, string root, string version)
 
         string date = DateTime.UtcNow.ToString("yyyy-MM-dd");
         var manifest = new Manifest("shiftline-rp", "intern", version, "b" + version.Replace(".", ""), date,
-            new LaunchInfo(LaunchExe, LaunchArgs), Server, Notes, files.Sum(f => f.S), files.Count, files,
+            new LaunchInfo(LaunchExe, LaunchArgs), Server, Notes, files.Sum(f => f.Size), files.Count, files,
             packs.Count > 0 ? packs : null);
         WriteSigned(Path.Combine(outDir, "manifest.json"), manifest);
 

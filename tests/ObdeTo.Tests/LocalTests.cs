@@ -20,10 +20,10 @@ public sealed class LocalTests : TestBase
             File.WriteAllText(Path.Combine(dir, p), c);
         }
         var files = new[] { "game/a.txt", "game/sub/b.txt", "c.txt" }.Select(p => Entry(dir, p)).ToList();
-        var st = new InstallState { Version = "1.0", Build = "b10", Files = files.ToDictionary(f => f.P, f => f.H) };
+        var st = new InstallState { Version = "1.0", Build = "b10", Files = files.ToDictionary(f => f.Path, f => f.Hash) };
         File.WriteAllText(Path.Combine(dir, "installed.json"), JsonSerializer.Serialize(st, Installer.Json));
         var m = new Manifest("shiftline-rp", "intern", "1.0", "b10", "", new LaunchInfo("game/a.txt", []), "", "",
-            files.Sum(f => f.S), files.Count, files);
+            files.Sum(f => f.Size), files.Count, files);
         return (dir, m);
     }
 
@@ -55,8 +55,8 @@ public sealed class LocalTests : TestBase
         File.WriteAllText(Path.Combine(dir, "game/a.txt"), "aaaaa");       // other size
         File.WriteAllText(Path.Combine(dir, "game/sub/b.txt"), "BBBB");    // same size, other content
 
-        Assert.Equal(["game/a.txt", "c.txt"], inst.Plan(m).Select(f => f.P));
-        Assert.Equal(["game/a.txt", "game/sub/b.txt", "c.txt"], inst.Plan(m, fullVerify: true).Select(f => f.P));
+        Assert.Equal(["game/a.txt", "c.txt"], inst.Plan(m).Select(f => f.Path));
+        Assert.Equal(["game/a.txt", "game/sub/b.txt", "c.txt"], inst.Plan(m, fullVerify: true).Select(f => f.Path));
     }
 
     [Fact]

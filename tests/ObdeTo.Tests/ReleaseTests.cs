@@ -25,7 +25,7 @@ public sealed class ReleaseTests : TestBase
     }
 
     static long Download(Manifest m, string root) =>
-        m.Files.Where(f => f.K == null).Sum(f => f.S) + m.Packs!.Sum(p => new FileInfo(Path.Combine(root, m.Version, p.Url)).Length);
+        m.Files.Where(f => f.Pack == null).Sum(f => f.Size) + m.Packs!.Sum(p => new FileInfo(Path.Combine(root, m.Version, p.Url)).Length);
 
     [Fact]
     public async Task Install_loads_single_files_and_the_pack_within_the_limits()
@@ -173,7 +173,7 @@ public sealed class ReleaseTests : TestBase
         Assert.Equal("ObdeTo-99.0.0.exe", Path.GetFileName(file));
         Assert.Equal("neue Fassung", File.ReadAllText(file));
 
-        var wrong = l with { Version = "99.0.1", H = new string('0', 64) };
+        var wrong = l with { Version = "99.0.1", Hash = new string('0', 64) };
         await Assert.ThrowsAsync<InvalidDataException>(() => inst.DownloadLauncherAsync(wrong));
         Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(file)!, "ObdeTo-99.0.1.exe")));
         Assert.Null(Installer.NewerLauncher(idx with { Launcher = l with { Version = "0.0.1" } }));
