@@ -302,7 +302,7 @@ public sealed partial class Installer
         // is right on disk.
         if (!s.Files.TryGetValue(f.Path, out var h) || h != f.Hash) return false;
         var fi = new FileInfo(Staged(f.Path));
-        return fi != null && fi.Exists && fi.Length == f.Size;
+        return fi.Exists && fi.Length == f.Size;
     }
 
     // ------------------------------------------------------- Läuft gerade?
@@ -543,9 +543,9 @@ public sealed partial class Installer
                 // Falsche Datei wegwerfen, damit sie nicht bei jedem weiteren Versuch
                 // vorgetäuscht vollständig ist – die richtige lässt sich fortsetzen.
                 { File.Delete(part); throw new InvalidDataException("Prüfsumme falsch: " + f.Path + " (Datei verworfen, bitte fortsetzen)"); }
-            string st2 = Staged(f.Path);
-            Directory.CreateDirectory(Path.GetDirectoryName(st2)!);
-            File.Move(part, st2, true);
+            string stage = Staged(f.Path);
+            Directory.CreateDirectory(Path.GetDirectoryName(stage)!);
+            File.Move(part, stage, true);
             staged.Files[f.Path] = f.Hash;
             // The staged list is saved after every single file, so a cancel keeps all files that
             // are already verified.
@@ -575,7 +575,7 @@ public sealed partial class Installer
         // Files that are in state but no longer in the manifest are moved to the backup. That way
         // a rollback can bring them back as well.
         var keep = m.Files.Select(f => f.Path).ToHashSet();
-        var itWas = new ActivationJournal
+        var journal = new ActivationJournal
         {
             Version = m.Version,
             Files = need.Select(f => f.Path).ToList(),
@@ -583,7 +583,7 @@ public sealed partial class Installer
         };
         // The journal is written before any file is touched. If the process dies partway through
         // the loop, RecoverActivation finds it on the next start and calls Rollback.
-        WriteJson(JournalPath, itWas);
+        WriteJson(JournalPath, journal);
 
         // Max(1, …) avoids a zero total in progress when every file to activate is empty.
         long totalBytes = Math.Max(1, need.Sum(f => f.Size)), doneBytes = 0;
@@ -611,7 +611,7 @@ public sealed partial class Installer
                 done++;
                 progress?.Report(new InstallProgress(doneBytes, totalBytes, f.Path, 0, "Aktivieren"));
             }
-            foreach (var p in itWas.Remove)
+            foreach (var p in journal.Remove)
             {
                 string abs = Target(p);
                 if (File.Exists(abs))
@@ -625,7 +625,7 @@ public sealed partial class Installer
             }
             // alles sauber: Zustand schreiben, Protokoll weg
             foreach (var f in need) st.Files[f.Path] = f.Hash;
-            foreach (var p in itWas.Remove) st.Files.Remove(p);
+            foreach (var p in journal.Remove) st.Files.Remove(p);
             st.Version = m.Version;
             st.Build = m.Build;
             st.Pending = null;
@@ -637,7 +637,7 @@ public sealed partial class Installer
         {
             // Any failure in the loop, including the test hook, restores the journal's files and
             // then rethrows to the caller.
-            Rollback(itWas);
+            Rollback(journal);
             throw;
         }
         try { File.Delete(JournalPath); } catch { }
