@@ -5,11 +5,12 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Zalrato.Launcher;
 
 /// <summary>
-/// Launcher-Konto (siehe NETZ.md, AUFGABEN-6). Anmeldung bewusst im Browser:
+/// Launcher-Konto (siehe NETZ.md). Anmeldung bewusst im Browser:
 /// Der Launcher prueft Discord nicht, also darf er auch keine Discord-Daten
 /// abfragen — nur den eigenen Konto-Dienst. Die Anmeldung laeuft als
 /// Authorization-Code mit PKCE ueber eine Einmaladresse auf 127.0.0.1.
@@ -56,9 +57,9 @@ public sealed class AccountClient
         try
         {
             if (!File.Exists(_store)) return;
-            var data = System.Security.Cryptography.ProtectedData.Unprotect(
-                File.ReadAllBytes(_store), Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-            var s = System.Text.Json.JsonSerializer.Deserialize<Stored>(data);
+            var data = ProtectedData.Unprotect(
+                File.ReadAllBytes(_store), Entropy, DataProtectionScope.CurrentUser);
+            var s = JsonSerializer.Deserialize<Stored>(data);
             // A token stored for a different site is ignored, so switching the configured site
             // never sends an old token to another service.
             if (s == null || s.Site != Site) return;
@@ -79,10 +80,10 @@ public sealed class AccountClient
             return;
         }
         Directory.CreateDirectory(Path.GetDirectoryName(_store)!);
-        var data = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new Stored(_token, Name, Site, Email));
+        var data = JsonSerializer.SerializeToUtf8Bytes(new Stored(_token, Name, Site, Email));
         // Encryption is bound to the current Windows user plus the fixed entropy; changing the
         // entropy string makes existing files unreadable and signs everyone out.
-        var blob = System.Security.Cryptography.ProtectedData.Protect(data, Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+        var blob = ProtectedData.Protect(data, Entropy, DataProtectionScope.CurrentUser);
         File.WriteAllBytes(_store, blob);
     }
 
@@ -180,7 +181,7 @@ public sealed class AccountClient
             ? new ProcessStartInfo("xdg-open", $"\"{url}\"") { UseShellExecute = false }
             : new ProcessStartInfo(url) { UseShellExecute = true });
 
-    // --- Anmelden im Browser (AUFGABEN-6 §5/§7)
+    // --- Anmelden im Browser
     // Der Launcher oeffnet die Launcher-Anmeldeseite mit einem PKCE-Fingerabdruck
     // und einem kleinen Einmalziel (127.0.0.1:Port). Nach der Eingabe kommt die
     // Fundstelle der Seite als Einmalcode zurueck.
@@ -426,14 +427,14 @@ public sealed class AccountClient
     {
         // Block-ending tags become line breaks before all other tags are stripped, otherwise
         // paragraphs would run together.
-        var t = System.Text.RegularExpressions.Regex.Replace(html, @"<\s*(br|/p|/h[2-4]|/li|/blockquote|/div)\s*/?>", "\n",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        t = System.Text.RegularExpressions.Regex.Replace(t, @"<\s*li[^>]*>", "• ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        t = System.Text.RegularExpressions.Regex.Replace(t, "<[^>]+>", "");
+        var t = Regex.Replace(html, @"<\s*(br|/p|/h[2-4]|/li|/blockquote|/div)\s*/?>", "\n",
+            RegexOptions.IgnoreCase);
+        t = Regex.Replace(t, @"<\s*li[^>]*>", "• ", RegexOptions.IgnoreCase);
+        t = Regex.Replace(t, "<[^>]+>", "");
         t = WebUtility.HtmlDecode(t);
         // Blank-line runs, including lines holding only whitespace, collapse to a single line
         // break.
-        return System.Text.RegularExpressions.Regex.Replace(t, @"\n\s*\n+", "\n").Trim();
+        return Regex.Replace(t, @"\n\s*\n+", "\n").Trim();
     }
 
     // --- Abmelden
@@ -444,7 +445,7 @@ public sealed class AccountClient
         {
             try
             {
-                // Nur dieser Rechner — nicht alle Geräte des Kontos (ZALRATO-5).
+                // Nur dieser Rechner — nicht alle Geräte des Kontos.
                 using var req = new HttpRequestMessage(HttpMethod.Post, Site + "/api/konto/logout");
                 req.Content = Json(new { });
                 req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);

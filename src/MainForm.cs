@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Linq;
 
 
@@ -298,7 +297,7 @@ public sealed class MainForm : Form
         _progressText.SetBounds(18, 170, 288, 50); _progressText.ForeColor = Muted; _progressText.Font = F(9); _progressText.AutoEllipsis = true;
         play.Controls.Add(Mini("SERVER", 18, 226));
         _serverInfo.SetBounds(18, 242, 288, 30); _serverInfo.Font = F(9); _serverInfo.ForeColor = Body; _serverInfo.AutoEllipsis = true;
-        _serverInfo.Text = $"Offizieller Server Bellwater County\nZutritt nur mit Konto und Discord-Verifizierung";
+        _serverInfo.Text = "Offizieller Server Bellwater County\nZutritt nur mit Konto und Discord-Verifizierung";
         play.Controls.AddRange([_main, _pause, _repair, _bar, _progressText, _serverInfo]);
         Controls.Add(play);
 
@@ -604,7 +603,7 @@ public sealed class MainForm : Form
             error = await _account.SignInAsync(mail, pass);
             // This answer is not shown as an error: the e-mail and the initial password are kept
             // in fields so the next submit can set the new password.
-            if (error == "password_change_required")
+            if (error == AccountClient.ChangeFirst)
             {
                 _changePassword = true; _mailForChange = mail; _pendingPassword = pass;
                 SetStatus("○ Bitte ein eigenes Passwort festlegen.", false);
