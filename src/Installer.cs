@@ -995,7 +995,7 @@ public sealed partial class Installer
             var exe = OwnExe;
             // The .old copy and downloaded update exes are removed on a best-effort basis. Errors
             // are ignored so start-up goes on.
-            if (exe != null && File.Exists(exe + ".old")) File.Delete(exe + ".old");
+            if (File.Exists(exe + ".old")) File.Delete(exe + ".old");
         }
         catch { }
         try
